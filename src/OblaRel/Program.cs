@@ -118,10 +118,10 @@ namespace OblaRel
             foreach (var p in Process.GetProcessesByName("node"))
                 try
                 {
-                    var cizgi = p.MainModule?.FileName;
+                    var yol = p.MainModule?.FileName;
                     // Only Node processes whose executable lies under the install folder are
                     // stopped; other Node programs on the machine are left running.
-                    if (cizgi is null || !cizgi.StartsWith(Kok, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (yol is null || !yol.StartsWith(Kok, StringComparison.OrdinalIgnoreCase)) continue;
                     p.Kill(true);
                     p.WaitForExit(4000);
                 }
